@@ -89,7 +89,7 @@ namespace UniversalActivator.ViewModel
         public const string SUB_HIVE = "SOFTWARE\\PassThruSupport.04.04";
         private J2534DLL DLL { set; get; }
         private LanteNoDriver currentDriver;
-        private WebProxy ApplicationProxy;
+        private WebProxy ApplicationProxy { get { return WebMgr.Proxy; } set { WebMgr.Proxy = value; } }
         public CompositeCollection HT_PV_Coll { get; set; }
 
         private readonly string SuccessMessage = "Your Device Has Been Activated Successfully. Please press close, and proceed to use the device.";
@@ -150,7 +150,7 @@ namespace UniversalActivator.ViewModel
             new CheckedListItem() {Id = 42, IsChecked = false, Name = "Isuzu"}, 
             new CheckedListItem() {Id = 43, IsChecked = false, Name = "Kenworth"}, 
             new CheckedListItem() {Id = 44, IsChecked = false, Name = "Mack"}, 
-            new CheckedListItem() {Id = 46, IsChecked = false, Name = "Navistar"}, 
+            new CheckedListItem() {Id = 45, IsChecked = false, Name = "Navistar"}, 
             new CheckedListItem() {Id = 46, IsChecked = false, Name = "SAIC"}, 
             new CheckedListItem() {Id = 47, IsChecked = false, Name = "Volvo"}, 
             new CheckedListItem() {Id = 48, IsChecked = false, Name = "Wabco"}
@@ -656,8 +656,8 @@ namespace UniversalActivator.ViewModel
             }
             // Each list item's Id is used as a bit index into a 64-bit mask, which is then packed
             // into one Int64 and sent as a decimal number. Ids must stay between 0 and 63, or the
-            // BitArray indexer throws ArgumentOutOfRangeException. Two items with the same Id
-            // write to the same bit, so the one visited later decides that bit.
+            // BitArray indexer throws ArgumentOutOfRangeException. Each item has an Id, and so a
+            // bit, of its own.
             long interestedProducts = BitArrayUtils.GetValueFromBitArrayInt64(ba, false, true);
             #endregion
             dataToSend.Append(interestedProducts.ToString() + "|");

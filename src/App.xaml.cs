@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace UniversalActivator
+{
+    public partial class App : Application
+    {
+    }
+}
