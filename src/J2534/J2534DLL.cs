@@ -21,7 +21,7 @@ namespace UniversalActivator.J2534
         private delegate int DtGetDeviceType(IntPtr buffer);
         private delegate int DtWipeDevice(int p1, int p2, string code);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll")]
         private static extern IntPtr LoadLibrary(string fileName);
 
         [DllImport("kernel32.dll")]
