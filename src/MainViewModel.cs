@@ -57,7 +57,7 @@ namespace UniversalActivator.ViewModel
         /// <summary>
         /// The <see cref="WelcomeTitle" /> property's name.
         /// </summary>
-        public const string WelcomeTitlePropertyName = "Universal Activator";
+        public const string WelcomeTitlePropertyName = "WelcomeTitle";
 
         /// <summary>
         /// Gets the WelcomeTitle property.
@@ -607,16 +607,18 @@ namespace UniversalActivator.ViewModel
             TaskDialogInterop.TaskDialog.Show(tOptions);
 
             //Change all of the strings to ensure an expected string is returned from activation
+            // A field the user left empty is still null and is sent empty. Email passed the check
+            // in gatherInformation2, so it is never null here.
 
-            FirstName = FirstName.Replace("|", "_");
-            LastName = LastName.Replace("|", "_");
-            Country = Country.Replace("|", "_");
-            Company = Company.Replace("|", "_");
-            Address = Address.Replace("|", "_");
-            City = City.Replace("|", "_");
-            State = State.Replace("|", "_");
-            Phone = Phone.Replace("|", "_");
-            Zipcode = Zipcode.Replace("|", "_");
+            FirstName = (FirstName ?? string.Empty).Replace("|", "_");
+            LastName = (LastName ?? string.Empty).Replace("|", "_");
+            Country = (Country ?? string.Empty).Replace("|", "_");
+            Company = (Company ?? string.Empty).Replace("|", "_");
+            Address = (Address ?? string.Empty).Replace("|", "_");
+            City = (City ?? string.Empty).Replace("|", "_");
+            State = (State ?? string.Empty).Replace("|", "_");
+            Phone = (Phone ?? string.Empty).Replace("|", "_");
+            Zipcode = (Zipcode ?? string.Empty).Replace("|", "_");
             Email = Email.Replace("|", "_");
 
             SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.SendToServer);
@@ -1055,9 +1057,10 @@ namespace UniversalActivator.ViewModel
                         // process.
                         t.Exception.Handle(exception => true);
 
-                        SettingsMgr.Instance.MainWindowReference.SwitchToTab(t.Result.SwitchToGrid);
+                        // A faulted task has no Result, so its first exception is shown instead.
+                        SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ResultsFalse);
                         ResultLabel = string.Format("Device Activation Status: Failure");
-                        ResultString = ResultString + FailureMessage + "\r\n" + t.Result.ActionResultMessage;
+                        ResultString = ResultString + FailureMessage + "\r\n" + t.Exception.InnerException.Message;
                     }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, scheduler);
 
 
