@@ -40,13 +40,13 @@ namespace UniversalActivator.ViewModel
     {
         #region ICommand Definitions
 
-        private ICommand launchActivateMyDevice;
+        private ICommand _launchActivateMyDevice;
         private ICommand _gatherInformation2;
         private ICommand _sendToServer;
         private ICommand _exitApplication;
         private ICommand _cancelProxy;
         private ICommand _testAndContinue;
-        private ICommand _ProxySettingsRoot;
+        private ICommand _proxySettings;
         #endregion
         #region Public Commands
 
@@ -299,19 +299,19 @@ namespace UniversalActivator.ViewModel
         #region View Commands
 
         /// <summary>
-        /// Gets the Activate1Command.
+        /// Gets the LaunchActivateMyDevice command.
         /// </summary>
         public ICommand LaunchActivateMyDevice
         {
             get
             {
-                if (launchActivateMyDevice == null)
+                if (_launchActivateMyDevice == null)
                 {
-                    launchActivateMyDevice = new RelayCommand(
+                    _launchActivateMyDevice = new RelayCommand(
                         param => this.ActivateDeviceBegin(), param => true);
                 }
 
-                return launchActivateMyDevice;
+                return _launchActivateMyDevice;
             }
         }
 
@@ -504,16 +504,16 @@ namespace UniversalActivator.ViewModel
         {
             get
             {
-                if (_ProxySettingsRoot == null)
+                if (_proxySettings == null)
                 {
-                    _ProxySettingsRoot = new RelayCommand(
+                    _proxySettings = new RelayCommand(
                         param => 
                             {
                                 SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ProxySettingsRoot);
                             }, param => true);
                 }
 
-                return _ProxySettingsRoot;
+                return _proxySettings;
             }
         }
         #endregion
