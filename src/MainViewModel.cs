@@ -336,7 +336,7 @@ namespace UniversalActivator.ViewModel
                     if (status == 0)
                     {
                         SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ResultsTrue);
-                        ResultLabel = string.Format("Device Activated");
+                        ResultLabel = "Device Activated";
                         ResultString = "The device is activated and ready for use. \r\n\r\n"; 
                     }
                     else if (status == 7)
@@ -668,7 +668,7 @@ namespace UniversalActivator.ViewModel
             // traffic, so nothing is sent to the server.
             if (J2534Functions.GetVersionInformation(currentDriver, out strSN, out deviceName) != 0)
             {
-                ResultLabel = string.Format("Device Activation Status: Failure");
+                ResultLabel = "Device Activation Status: Failure";
                 ResultString = "Querying the device has failed. Please unplug the device, plug it back in and try again. If this continues, please contact support.";
                 SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ResultsFalse);
 
@@ -676,7 +676,7 @@ namespace UniversalActivator.ViewModel
             }
             // The device name is Base64-encoded so that it cannot contain a '|', and it is the
             // final field, with no trailing separator.
-            dataToSend.Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(deviceName.ToString())));
+            dataToSend.Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(deviceName)));
 
             //Send file to the activation server
             Stream sGenerator = new MemoryStream();
@@ -1008,11 +1008,11 @@ namespace UniversalActivator.ViewModel
                             {
                                 if (t.Result.ActionResult)
                                 {
-                                    ResultLabel = string.Format("Activation Status: {0}.", "Success");
+                                    ResultLabel = "Activation Status: Success.";
                                 }
                                 else
                                 {
-                                    ResultLabel = string.Format("Activation Status: {0}.", "Activated; Data not Captured");
+                                    ResultLabel = "Activation Status: Activated; Data not Captured.";
                                     ResultString += "The activator has been installed on your PC. You may rerun the activator from the start menu.\r\n\r\n"; 
                                 }
                                
@@ -1041,7 +1041,7 @@ namespace UniversalActivator.ViewModel
                                 ResultString += FailureMessage + "\r\n" + t.Result.ActionResultMessage;
                                 if (t.Result.SwitchToGrid == null)
                                 {
-                                    ResultLabel = string.Format("Device Activation Status: Failure");
+                                    ResultLabel = "Device Activation Status: Failure";
                                     SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ResultsFalse);
                                 }
                             }
@@ -1059,7 +1059,7 @@ namespace UniversalActivator.ViewModel
 
                         // A faulted task has no Result, so its first exception is shown instead.
                         SettingsMgr.Instance.MainWindowReference.SwitchToTab(SettingsMgr.Instance.MainWindowReference.ResultsFalse);
-                        ResultLabel = string.Format("Device Activation Status: Failure");
+                        ResultLabel = "Device Activation Status: Failure";
                         ResultString = ResultString + FailureMessage + "\r\n" + t.Exception.InnerException.Message;
                     }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, scheduler);
 
